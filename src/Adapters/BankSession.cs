@@ -161,6 +161,20 @@ sealed partial class BankSession
         }
     }
 
+    /// <summary>
+    /// Logs the run with its outcome and shows the player its line as a notice; the kept view is
+    /// dropped so the refresh at once shows the change.
+    /// </summary>
+    void Press(string what, Func<BankOutcome> run)
+    {
+        var outcome = run();
+        _log($"{what}: {outcome}");
+        var isChinese = GameLanguage.IsChinese();
+        GameNotice.Show(Texts.Source.Pick(isChinese), OutcomeMessage.Of(outcome, isChinese));
+        _feed.Forget();
+        Refresh();
+    }
+
     void Refresh()
     {
         // The next refresh is scheduled before the feed runs, so an exception still leaves the

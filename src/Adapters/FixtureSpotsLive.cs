@@ -150,6 +150,63 @@ internal sealed partial class FixtureSpotsLive(
     }
 
     /// <summary>
+    /// Plans the spots again when the game's guidance table is new, and puts a slot row for each
+    /// spot into the config's slot table whenever the game made a new one or changed it.
+    /// </summary>
+    private void EnsureRows(ConfigManager config)
+    {
+        var guidance = config._Config_GuidanceFurniture_Dict;
+        if (guidance is not null && guidance.Pointer != _guidance)
+        {
+            _spots = FixtureSpots.Plan(HomeFixtures.Rows(config, guidance));
+            _guidance = guidance.Pointer;
+            _table = 0; // the new plan needs its rows even in the same table
+        }
+        var table = config._mapSlotByName;
+        if (table is null || (table.Pointer == _table && table._version == _tableVersion)) return;
+        foreach (var spot in _spots) table[spot.Name] = NewRow(spot);
+        _table = table.Pointer;
+        _tableVersion = table._version;
+    }
+
+    /// <summary>
+    /// One pass at home: reads the taken spots, the demolished fixtures and the points on the map;
+    /// while uninstalling, packs up the pieces on our spots and sets the boxed fixtures down; then
+    /// opens and closes the spots. False when the pass could not finish.
+    /// </summary>
+    private bool ApplyHome(ConfigManager config)
+    {
+        var world = GameSingleton.Existing<BattleLogicWorld>();
+        var agents = world?._AgentManager;
+        var role = agents?.GetLeadingRole();
+        if (world is null || agents is null || role is null) return FixtureSpots.IsPassDone(false, false, false);
+        if (!HomeFixtures.IsAtHome(config, role)) return FixtureSpots.IsPassDone(true, false, false);
+        var build = AgentTools.GetAgentComponent<BuildComponent>(role);
+        var user = role.GetAgentComponent<UserComponent>();
+        var map = user is null ? null : config.Get_Config_Map(user.MapConfigId);
+        if (build is null || map is null) return FixtureSpots.IsPassDone(true, true, false);
+        // Boxes made for another map belong to a scene that is gone.
+        if (map.Pointer != _map)
+        {
+            _boxes.Clear();
+            _map = map.Pointer;
+        }
+        ReadTaken(agents);
+        ReadDemolished(build);
+        ReadPointsOnMap(map);
+        if (_isUninstalling)
+        {
+            PackUp();
+            // Read again, so only a spot whose piece stayed keeps its fixture from going back.
+            ReadTaken(agents);
+            _setDownBoxed(FixturesUnderTakenSpots());
+        }
+        FixtureSpots.Shown(_spots, _demolished, _pointsOnMap, _takenNames, _isOn, _isUninstalling, _shown);
+        OpenAndClose(config, map);
+        return FixtureSpots.IsPassDone(true, true, FindRoot() is not null);
+    }
+
+    /// <summary>
     /// Builds the config slot row for a spot: its Id, Name and Type, its Floor as MapID, both open
     /// flags set, room 0, not extendable and an empty unlock tag.
     /// </summary>

@@ -197,7 +197,7 @@ internal sealed class HomeFixtures(Action<string> log)
 	public static List<FixtureRow> Rows(ConfigManager config, Il2CppSystem.Collections.Generic.Dictionary<int, Config_GuidanceFurniture> table)
 	{
 		// One row per non-null entry. The map point is looked up only for a positive MapPointID,
-		// so MapChapterId and MapType stay null otherwise; a missing furniture config gives no
+		// so MapChapter and MapType stay null otherwise; a missing furniture config gives no
 		// functions and SlotType 0.
 		var rows = new List<FixtureRow>();
 		var entries = table.GetEnumerator();
@@ -210,18 +210,18 @@ internal sealed class HomeFixtures(Action<string> log)
 			rows.Add(new FixtureRow(
 				FurnitureId: entry.FurnitureId,
 				ChapterType: entry.ChapterType,
-				PlayerSelect: entry.PlayerSelectId,
+				PlayerSelectId: entry.PlayerSelectId,
 				MapPointId: entry.MapPointID,
-				MapChapterId: chapterMap?.ChapterID,
+				MapChapter: chapterMap?.ChapterID,
 				MapType: chapterMap?.Type,
 				PosType: entry.PosType,
 				IsLootSeed: entry.IsLootSeed,
-				HasMoveFunction: furniture?.MoveFunc is { Count: > 0 },
-				HasRemoveFunction: furniture?.RemoveFunc is { Count: > 0 },
+				HasMove: furniture?.MoveFunc is { Count: > 0 },
+				HasRemove: furniture?.RemoveFunc is { Count: > 0 },
 				SlotType: furniture?.SlotType ?? 0,
-				IsShow: entry.IsShow,
+				IsShown: entry.IsShow,
 				HasStartingItems: HasStartingItems(entry),
-				AnchorPoint: entry.PosPoint));
+				PosPoint: entry.PosPoint));
 		}
 		return rows;
 	}

@@ -34,6 +34,13 @@ internal static partial class LayoutScreen
 	/// </summary>
 	private static void AfterShowBuildingPos(MapNodeSearch __instance) => _search = __instance;
 
+	/// <summary>
+	/// The kept search while the Layout screen still shows it; null once the screen is closed or
+	/// gone.
+	/// </summary>
+	private static MapNodeSearch? OpenSearch() =>
+		_search != null && _search.gameObject.activeSelf ? _search : null;
+
 	// Adds a box and its cube to the open screen.
 	public static void Join(Transform root, GameObject box)
 	{

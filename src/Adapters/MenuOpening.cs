@@ -1,6 +1,7 @@
 /*
  * Postfixes the select-menu open action and passes the furniture logic id to a stored callback.
  */
+using ExiledToolkit.Game;
 using GameCore.HotUpdate.ReduxUI;
 
 namespace PackageBank.Adapters;

@@ -86,7 +86,7 @@ public static class FixtureRepair
     public static bool IsTakenByOldPackUp(FixtureRow row) => row.HasMove
         && row.PosType == MapPointPosType
         && row.MapType == MapPointPosType
-        && !PackRules.IsPackable(new(row.HasMove, row.HasRemove, MovableInShelter: false,
+        && !PackRules.IsPackable(new(row.HasMove, row.HasRemove, IsRemoveHiddenHere: false,
             row.MapType, row.SlotType));
 
     // Only a shown fixture without starting items is set down again.

@@ -96,14 +96,14 @@ public static class PackRun
     /// </summary>
     private static BankEntry EntryFor(Bank bank, PlacedPiece piece)
     {
-        // The slot comes from NextSlot over the slots already banked; the buy id is 0 and the
-        // entry is marked kept.
+        // The slot comes from NextSlot over the slots already banked; the source is 0 and the
+        // entry is marked refundable, as GameBank.PackUp marks a packed piece.
         return new BankEntry(
             Slot: BankCounters.NextSlot(bank.Banked.Select(banked => banked.Entry.Slot)),
-            Model: piece.ConfigId,
+            ConfigId: piece.ConfigId,
             Dye: piece.Dye,
             Paid: piece.Paid,
-            PurchasedFurniBuyId: 0,
-            Kept: true);
+            Source: 0,
+            IsPurchased: true);
     }
 }
