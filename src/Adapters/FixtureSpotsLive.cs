@@ -185,10 +185,11 @@ internal sealed partial class FixtureSpotsLive(
         var user = role.GetAgentComponent<UserComponent>();
         var map = user is null ? null : config.Get_Config_Map(user.MapConfigId);
         if (build is null || map is null) return FixtureSpots.IsPassDone(true, true, false);
-        // Boxes made for another map belong to a scene that is gone.
+        // Boxes made for another map are forgotten, and FindRoot sweeps any left in the scene.
         if (map.Pointer != _map)
         {
             _boxes.Clear();
+            _root = null;
             _map = map.Pointer;
         }
         ReadTaken(agents);
