@@ -162,16 +162,16 @@ namespace GameCore.HotUpdate
                 build.PackagePointMap[bag.InstanceId] = build.PackageSpots.First(spot => !HasPackage(build, spot));
                 if (package.Bought) build.AddPurchased(bag.InstanceId, 7000 + bag.InstanceId, package.Paid);
             }
-            foreach (var saved_piece in file.Pieces ?? [])
+            foreach (var savedPiece in file.Pieces ?? [])
             {
                 // A piece saved on a spot with no slot row loads without its spot.
-                var spot = saved_piece.Spot is { } name && config._mapSlotByName!.ContainsKey(name) ? name : null;
-                var piece = agents.AddFurniture(saved_piece.Furniture, spot, file.Home);
-                piece.DyeSlot = saved_piece.Dye;
-                piece.IsAnchor = saved_piece.Anchor;
-                piece.IsRemoveHidden = saved_piece.RemoveHidden;
-                if (saved_piece.Plant is { } plant) piece.Parts.Add(new PlantComponent { State = Enum.Parse<PlantState>(plant) });
-                if (saved_piece.Items > 0) world.ItemManager!.Held[piece.InstanceId] = [.. Enumerable.Range(1, saved_piece.Items)];
+                var spot = savedPiece.Spot is { } name && config._mapSlotByName!.ContainsKey(name) ? name : null;
+                var piece = agents.AddFurniture(savedPiece.Furniture, spot, file.Home);
+                piece.DyeSlot = savedPiece.Dye;
+                piece.IsAnchor = savedPiece.Anchor;
+                piece.IsRemoveHidden = savedPiece.RemoveHidden;
+                if (savedPiece.Plant is { } plant) piece.Parts.Add(new PlantComponent { State = Enum.Parse<PlantState>(plant) });
+                if (savedPiece.Items > 0) world.ItemManager!.Held[piece.InstanceId] = [.. Enumerable.Range(1, savedPiece.Items)];
             }
             agents.LoadFurnitureFromGuidance(file.Chapter, file.PlayerSelect, new(), null);
         }
