@@ -159,7 +159,7 @@ namespace GameCore.HotUpdate
             foreach (var package in file.Packages ?? [])
             {
                 var bag = agents.Add(new BagFurniture { _FurnitureConfigId_k__BackingField = package.Furniture, DyeSlot = package.Dye, IsShow = !package.Busy });
-                build.PackagePointMap[bag.InstanceId] = build.PackageSpots.First(spot => !HasPackage(build, spot));
+                build.PackagePointMap[bag.InstanceId] = build.FreeSpot()!;
                 if (package.Bought) build.AddPurchased(bag.InstanceId, 7000 + bag.InstanceId, package.Paid);
             }
             foreach (var savedPiece in file.Pieces ?? [])
@@ -236,13 +236,6 @@ namespace GameCore.HotUpdate
         }
 
         public static string? SlotOf(Furniture piece) => piece.GetSlot();
-
-        private static bool HasPackage(BuildComponent build, string spot)
-        {
-            var entries = build.PackagePointMap.GetEnumerator();
-            while (entries.MoveNext()) if (entries.Current.Value == spot) return true;
-            return false;
-        }
 
         private static Vector3 Vector(float[] at) => new(at[0], at[1], at[2]);
     }

@@ -314,7 +314,7 @@ namespace GameCore.HotUpdate.Battle.Logic
         public long CreateBagFurniture(int configId, Vector3 position, bool isDoorBox, int dyeSlot)
         {
             var row = Agents.Config.Get_Config_Furniture(configId);
-            var spot = PackageSpots.FirstOrDefault(name => !SpotsInUse().Contains(name));
+            var spot = FreeSpot();
             if (string.IsNullOrEmpty(row?.PackageModel) || spot is null) return 0;
             var bag = Agents.Add(new BagFurniture { _FurnitureConfigId_k__BackingField = configId, _IsDoorBox_k__BackingField = isDoorBox, DyeSlot = dyeSlot });
             bag.Parts.Add(new TransformComponent { Position = position });
@@ -365,6 +365,12 @@ namespace GameCore.HotUpdate.Battle.Logic
             var piece = Agents.AddFurniture(bag._FurnitureConfigId_k__BackingField, spot, Agents.HomeMapPoint);
             piece.DyeSlot = bag.DyeSlot;
             return piece.InstanceId;
+        }
+
+        internal string? FreeSpot()
+        {
+            var used = SpotsInUse();
+            return PackageSpots.FirstOrDefault(spot => !used.Contains(spot));
         }
 
         private HashSet<string> SpotsInUse()
