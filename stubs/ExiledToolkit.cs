@@ -243,11 +243,11 @@ namespace ExiledToolkit.Web
 
     public static class WebIcons
     {
-        /// <summary>Scans the web UI's icon folder on a worker thread: icon name to the URL a page loads it by.</summary>
+        /// <summary>Scans the web UI's icon folder on a worker thread: icon name to the URL a page loads it by, none with no folder.</summary>
         public static Task<(IconIndex? Loaded, string Line)> StartScan() => Task.Run(() =>
         {
             var folder = WebView.IconFolder;
-            if (!Directory.Exists(folder)) return (new IconIndex(new Dictionary<string, string>()), $"no icons: the web UI has no folder {folder}");
+            if (!Directory.Exists(folder)) return (null, $"no icons: the web UI has no folder {folder}");
             var urls = Directory.EnumerateFiles(folder, "*.png")
                 .ToDictionary(file => Path.GetFileNameWithoutExtension(file), file => "icons/" + Path.GetFileName(file));
             return ((IconIndex?)new IconIndex(urls), $"{urls.Count} icons found in {folder}");

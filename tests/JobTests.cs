@@ -55,6 +55,9 @@ public class JobTests
         Assert.Contains(reloaded, line => line.Contains("__slpkgbank.open("));
         Assert.Contains(play.Run("key esc"), line => line.Contains("__slpkgbank.close()"));
         Assert.Contains(play.Run("language zh"), line => line.Contains("\"title\":\"包裹仓库\""));
+        play.Run(P + "toggle");
+        Assert.True(SpinWait.SpinUntil(() => { play.Run("wait 2"); return play.Out.Any(line => line.StartsWith("log: no icons")); }, 5000));
+        Assert.DoesNotContain(play.Run("wait 5"), line => line.StartsWith("log: no icons"));
     }
 
     [Fact]

@@ -43,6 +43,7 @@ internal sealed class GameBank : IBankGame
     // Scanned off the main thread; Icons() takes the result once it is done.
     private readonly Task<(IconIndex? Loaded, string Line)> _iconScan;
     private IconIndex? _icons;
+    private bool _iconScanRead;
 
     private IReadOnlySet<int>? _storyFurniture;
     /// <summary>
@@ -993,14 +994,15 @@ internal sealed class GameBank : IBankGame
 
     /// <summary>
     /// Never waits on the scan: before it completes this returns null, and afterwards its result is
-    /// read directly because the task has finished.
+    /// read directly because the task has finished, once, even when it loaded no icons.
     /// </summary>
     private IconIndex? Icons()
     {
-        if (_icons is not null) { return _icons; }
+        if (_iconScanRead) { return _icons; }
         if (!_iconScan.IsCompleted) { return null; }
 
         _log(_iconScan.Result.Line);
+        _iconScanRead = true;
         _icons = _iconScan.Result.Loaded;
         return _icons;
     }

@@ -152,7 +152,7 @@ public static class Texts
         var list = new List<Phrase>
         {
             NoGame, NotHome, Gone, NotBankable, Busy, Full, Stored, NoSpot, TakenOut, HoldsItems,
-            Blocked, NoRoom, PackedUp, PackedUpIntoBank, LayoutNote, StoryNote, Failed,
+            Blocked, NoRoom, PackedUp, PackedUpIntoBank, LayoutNote, StoryNote, Source, Failed,
             Large, Medium, Small, Story, Defense,
         };
         list.AddRange(Page.Select(word => word.Words));
