@@ -18,11 +18,11 @@ sealed partial class BankSession
     const float RefreshSeconds = 1f;
     const string WindowName = "PackageBank.panel";
 
-    private readonly Core.IBankGame _game;
+    private readonly IBankGame _game;
     private readonly BankPage _page;
     private readonly BankFeed _feed;
     private readonly Action<string> _log;
-    private readonly PageMailbox _messages = PageInbox.Listen("slmod|packagebank|");
+    private readonly PageMailbox _messages = PageInbox.Listen(PageCommand.Prefix);
     /// <summary>
     /// These limits apply until UseLimits replaces them; the feed receives the same value at
     /// construction.
@@ -38,7 +38,7 @@ sealed partial class BankSession
     private long? _menuOpenOn;
     private bool _hasReportedMenuReadFailure;
 
-    public BankSession(Core.IBankGame game, BankPage page, Action<string> log)
+    public BankSession(IBankGame game, BankPage page, Action<string> log)
     {
         _game = game;
         _page = page;

@@ -254,9 +254,8 @@ internal sealed partial class FixtureSpotsLive(
             // Dead pieces and pieces without a slot name are ignored, and so are pieces on slots
             // that are not ours.
             if (furniture is null || furniture.IsDead) continue;
-            var slot = AgentTools.GetAgentComponent<SlotComponent>(furniture)?._SlotName_k__BackingField;
-            if (slot is null) continue;
-            var name = (string)slot;
+            var name = AgentTools.GetAgentComponent<SlotComponent>(furniture)?._SlotName_k__BackingField;
+            if (name is null) continue;
             if (!FixtureSpots.IsOurs(name)) continue;
             _taken[name] = furniture.InstanceId;
             _takenNames.Add(name);

@@ -15,7 +15,6 @@ using ExiledToolkit.Game;
 using ExiledToolkit.Web;
 using GameCore.HotUpdate;
 using GameCore.HotUpdate.Battle.Logic;
-using Il2CppInterop.Runtime.InteropTypes;
 using PackageBank.Core;
 using UnityEngine;
 
@@ -94,8 +93,7 @@ internal sealed class GameBank : IBankGame
         _log = log;
         _fixtures = new HomeFixtures(log);
         _boxes = new PackageBoxes(log);
-        Func<int, FurnitureInfo> describe = Describe;
-        _furniture = new KeyedMemo<(nint, bool, bool), FurnitureInfo>(describe);
+        _furniture = new KeyedMemo<(nint, bool, bool), FurnitureInfo>(Describe);
         _iconScan = WebIcons.StartScan();
     }
 
@@ -133,7 +131,7 @@ internal sealed class GameBank : IBankGame
         catch (Exception ex)
         {
             ReportOnce("read", ex);
-            return new Core.BankRead.NoGame();
+            return new BankRead.NoGame();
         }
     }
 
@@ -191,7 +189,7 @@ internal sealed class GameBank : IBankGame
             // Checked before counters so the message names the first thing missing.
             if (game is not { } g) { return NotTakenOut(entry, "no game is loaded"); }
             if (counters is null) { return NotTakenOut(entry, "the bank's save record was not found"); }
-            var (_, config, _, role) = g;
+            var (_, config, agents, role) = g;
             var build = AgentTools.GetAgentComponent<BuildComponent>(role);
             if (build is null) { return NotTakenOut(entry, "the player's build component was not found"); }
 
@@ -214,8 +212,7 @@ internal sealed class GameBank : IBankGame
                 try { build.AddPurchased(id, entry.Source, entry.Paid); }
                 catch (Exception ex) { ReportOnce("give back the shop record", ex); }
             }
-            // g.Item3 is the agent manager from the loaded game tuple.
-            try { Dye(g.Item3, id, entry.Dye); }
+            try { Dye(agents, id, entry.Dye); }
             catch (Exception ex) { ReportOnce("give back the color", ex); }
             if (entry.IsPurchased)
             {
@@ -345,9 +342,9 @@ internal sealed class GameBank : IBankGame
     /// Success is judged only by whether the agent is gone from the manager afterwards. A throw
     /// from the demolish call is therefore reported but does not decide the result on its own.
     /// </summary>
-    private bool TakeDown(GameCore.HotUpdate.Battle.Logic.AgentManager agents, GameCore.HotUpdate.Battle.Logic.Furniture furniture, PlacedPiece piece)
+    private bool TakeDown(AgentManager agents, Furniture furniture, PlacedPiece piece)
     {
-        try { GameCore.HotUpdate.Battle.Logic.AE_DisableFurniture.DemolishFurniture(furniture); }
+        try { AE_DisableFurniture.DemolishFurniture(furniture); }
         catch (Exception ex) { ReportOnce("take the furniture down", ex); }
 
         // Its body is gone but the entry is not, so finish the removal.
@@ -405,9 +402,9 @@ internal sealed class GameBank : IBankGame
     /// <summary>
     /// The id must belong to a package agent; any other agent or a missing one is only logged.
     /// </summary>
-    private void Dye(GameCore.HotUpdate.Battle.Logic.AgentManager agents, long id, int dye)
+    private void Dye(AgentManager agents, long id, int dye)
     {
-        var package = (agents.GetAgent(id) as Il2CppObjectBase)?.TryCast<GameCore.HotUpdate.Battle.Logic.BagFurniture>();
+        var package = agents.GetAgent(id)?.TryCast<BagFurniture>();
         if (package is null)
         {
             _log($"package {id} was not found to give back its color");
@@ -585,9 +582,9 @@ internal sealed class GameBank : IBankGame
 
         var change = new ChangePrint();
         var yard = build.PackagePointMap;
-        change.Add(((Il2CppObjectBase)world).Pointer.ToInt64());
-        change.Add(((Il2CppObjectBase)config).Pointer.ToInt64());
-        change.Add(((Il2CppObjectBase)agents).Pointer.ToInt64());
+        change.Add(world.Pointer.ToInt64());
+        change.Add(config.Pointer.ToInt64());
+        change.Add(agents.Pointer.ToInt64());
         // Called only to bring _contentsGeneration up to date before it is added.
         Contents(counters);
         change.Add(_contentsGeneration);
@@ -610,7 +607,7 @@ internal sealed class GameBank : IBankGame
 
         // The placed piece under an open menu is read with the same scope as Read, so its hash
         // follows its name, block and hold state.
-        var piece = PieceOf(config, agents, (((Il2CppObjectBase)config).Pointer, GameLanguage.IsChinese(), Icons() is not null), menu);
+        var piece = PieceOf(config, agents, (config.Pointer, GameLanguage.IsChinese(), Icons() is not null), menu);
         change.Add(piece?.GetHashCode() ?? 0);
         change.Add(Icons() is not null);                        // turns the icons on once the scan lands
         return change.Value;
@@ -653,7 +650,7 @@ internal sealed class GameBank : IBankGame
         if (build is null || counters is null) { return new BankRead.NoGame(); }
 
         var contents = Contents(counters);
-        var scope = (((Il2CppObjectBase)config).Pointer, GameLanguage.IsChinese(), Icons() is not null);
+        var scope = (config.Pointer, GameLanguage.IsChinese(), Icons() is not null);
         var home = ReadHome(config, agents, build, scope);
         var banked = new List<BankedPackage>(contents.Entries.Count);
         foreach (var entry in contents.Entries)
@@ -718,7 +715,7 @@ internal sealed class GameBank : IBankGame
     /// </summary>
     private static Furniture? PlacedFurniture(AgentManager agents, long id)
     {
-        return (agents.GetAgent(id) as Il2CppObjectBase)?.TryCast<Furniture>() is { IsShow: true } furniture ? furniture : null;
+        return agents.GetAgent(id)?.TryCast<Furniture>() is { IsShow: true } furniture ? furniture : null;
     }
 
     /// <summary>
@@ -771,7 +768,7 @@ internal sealed class GameBank : IBankGame
     // Every spot the map holds, each with its own package; read again only when the map or the agents change.
     private List<HomeSpot> Spots(AgentManager agents, Il2CppSystem.Collections.Generic.Dictionary<long, string> points)
     {
-        var stamp = (((Il2CppObjectBase)agents).Pointer, ((Il2CppObjectBase)points).Pointer, points._version, points.Count);
+        var stamp = (agents.Pointer, points.Pointer, points._version, points.Count);
         // Reuse needs a matching stamp and a complete last read. For example, with three spots and
         // one agent not yet spawned, complete is false and the next call reads again even though
         // the map did not move.
@@ -788,7 +785,7 @@ internal sealed class GameBank : IBankGame
             var current = probe.Current;
             // Spots that are not home package spots are left out by their map value.
             if (!PackageSizes.IsHomePackageSpot(current.Value)) continue;
-            var bag = ((Il2CppObjectBase?)agents.GetAgent(current.Key))?.TryCast<BagFurniture>();
+            var bag = agents.GetAgent(current.Key)?.TryCast<BagFurniture>();
             if (bag is null) { complete = false; continue; }   // a spot with no live agent: the next pass reads again
             if (bag._IsDoorBox_k__BackingField) { continue; }  // the door box is the game's own
             _spots.Add(new HomeSpot(current.Key, bag, bag._FurnitureConfigId_k__BackingField));
@@ -822,7 +819,7 @@ internal sealed class GameBank : IBankGame
     /// </summary>
     private BankContents Contents(Il2CppSystem.Collections.Generic.Dictionary<string, int> counters)
     {
-        var stamp = (((Il2CppObjectBase)counters).Pointer, counters._version, counters.Count);
+        var stamp = (counters.Pointer, counters._version, counters.Count);
         if (_contents is not null && stamp == _contentsStamp)
         {
             return _contents;
@@ -862,7 +859,7 @@ internal sealed class GameBank : IBankGame
     /// </summary>
     private IReadOnlySet<int> StoryFurniture(ConfigManager config)
     {
-        if (_storyFurniture is not null && ((Il2CppObjectBase)config).Pointer == _storyConfig)
+        if (_storyFurniture is not null && config.Pointer == _storyConfig)
         {
             return _storyFurniture;
         }
@@ -880,7 +877,7 @@ internal sealed class GameBank : IBankGame
         }
 
         _storyFurniture = StoryPackages.From(entries);
-        _storyConfig = ((Il2CppObjectBase)config).Pointer;
+        _storyConfig = config.Pointer;
         _log($"{_storyFurniture.Count} story furniture found");
         return _storyFurniture;
     }
@@ -896,7 +893,7 @@ internal sealed class GameBank : IBankGame
     /// pawn prices.
     /// </summary>
     private static int RefundPaid(Config_Furniture? row)
-        => row is null ? -1 : PackageModels.RefundPaid(row.FurniturePrice, row.PawnPrice);
+        => row is null ? PackRun.PaidUnknown : PackageModels.RefundPaid(row.FurniturePrice, row.PawnPrice);
 
     // The game's translated name, then its local name, then its raw name.
     private static string NameOf(ConfigManager config, int configId)
@@ -940,7 +937,7 @@ internal sealed class GameBank : IBankGame
         {
             var current = probe.Current;
             // Keys are matched by ordinal prefix; null keys are skipped.
-            if (current.Key is not null && current.Key.StartsWith("PkgBank_", StringComparison.Ordinal))
+            if (current.Key is not null && current.Key.StartsWith(BankCounters.Prefix, StringComparison.Ordinal))
             {
                 copy.Add(new KeyValuePair<string, int>(current.Key, current.Value));
             }
@@ -952,7 +949,7 @@ internal sealed class GameBank : IBankGame
     /// Null when no current game counter exists.
     /// </summary>
     private static Il2CppSystem.Collections.Generic.Dictionary<string, int>? Counters() =>
-        GameCore.HotUpdate.Battle.Logic.GameCounter.Cur?.GameCounterDict;
+        GameCounter.Cur?.GameCounterDict;
 
     private static BuildComponent? Build()
     {

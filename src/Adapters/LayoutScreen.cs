@@ -23,7 +23,7 @@ internal static partial class LayoutScreen
 	// The screen's search, kept as the game shows its spots.
 	public static void Apply(PatchKit hooks)
 		=> hooks.Patch(typeof(LayoutScreen), typeof(MapNodeSearch),
-			nameof(MapNodeSearch.ShowBuildingPos), postfix: "AfterShowBuildingPos",
+			nameof(MapNodeSearch.ShowBuildingPos), postfix: nameof(AfterShowBuildingPos),
 			failEffect: "",
 			notes: "a spot where house furniture stood that opens while the Layout screen is open shows on every floor until the screen is opened again");
 
