@@ -259,7 +259,7 @@ internal sealed class HomeFixtures(Action<string> log)
 		// Only shown, living pieces of the given fixtures count: a start piece marks its fixture
 		// as standing, and any other piece counts as a copy only when its map point is the home.
 		var standingAnywhere = new HashSet<int>();
-		var homePackagePieces = new List<(long, int)>();
+		var placed = new List<(long, int)>();
 		var all = agents.GetAllFurnitures();
 		for (var i = 0; all is not null && i < all.Count; i++)
 		{
@@ -269,9 +269,9 @@ internal sealed class HomeFixtures(Action<string> log)
 			if (furniture._IsGuidanceFurniture_k__BackingField)
 				standingAnywhere.Add(furniture.AgentConfigId);
 			else if (config.Get_Config_MapPoint(furniture.MapConfigId)?.Type == HomeMapType)
-				homePackagePieces.Add((furniture.InstanceId, furniture.AgentConfigId));
+				placed.Add((furniture.InstanceId, furniture.AgentConfigId));
 		}
-		var inSaves = new List<(long, int)>();
+		var packages = new List<(long, int)>();
 		if (build._PackagePointMap_k__BackingField is { } packageMap)
 		{
 			var iterator = packageMap.GetEnumerator();
@@ -281,26 +281,25 @@ internal sealed class HomeFixtures(Action<string> log)
 				// TryCast gives null for any other agent, which is skipped.
 				var agent = agents.GetAgent(iterator.Current.Key)?.TryCast<BagFurniture>();
 				if (agent is not null && fixtures.Contains(agent._FurnitureConfigId_k__BackingField))
-					inSaves.Add((iterator.Current.Key, agent._FurnitureConfigId_k__BackingField));
+					packages.Add((iterator.Current.Key, agent._FurnitureConfigId_k__BackingField));
 			}
 		}
 		// Bank entries keep their slot so the copy can later be cleared from it.
 		var inBank = new List<(int, int)>();
 		foreach (var entry in banked)
 			if (fixtures.Contains(entry.ConfigId)) inBank.Add((entry.Slot, entry.ConfigId));
-		var inWhereMap = new HashSet<int>();
+		var demolished = new HashSet<int>();
 		// The demolished start ids are copied whole, not narrowed to the given fixtures.
-		var where = build.GetDemolishedGuidanceIds();
-		if (where is not null)
+		var demolishedIds = build.GetDemolishedGuidanceIds();
+		if (demolishedIds is not null)
 		{
-			var iterator = where.GetEnumerator();
+			var iterator = demolishedIds.GetEnumerator();
 			while (iterator.MoveNext())
 			{
-				var logic = iterator.Current;
-				inWhereMap.Add(logic);
+				demolished.Add(iterator.Current);
 			}
 		}
-		return new HomeCopies(standingAnywhere, homePackagePieces, inSaves, inBank, inWhereMap);
+		return new HomeCopies(standingAnywhere, placed, packages, inBank, demolished);
 	}
 
 	/// <summary>
@@ -322,9 +321,9 @@ internal sealed class HomeFixtures(Action<string> log)
 		// The fixture's mark comes off the build's list of demolished start
 		// entries, so the procedure sets it down again; it goes back below
 		// when the fixture does not settle.
-		var whereMap = build.GetDemolishedGuidanceIds();
+		var demolishedIds = build.GetDemolishedGuidanceIds();
 		// Remove gives false when the id was not marked, and then nothing is added back later.
-		var marked = whereMap is not null && whereMap.Remove(configId);
+		var marked = demolishedIds is not null && demolishedIds.Remove(configId);
 
 		// The pieces that stand now, so the run's new ones are told apart.
 		var before = PiecesOf(agents, configId);
@@ -367,8 +366,8 @@ internal sealed class HomeFixtures(Action<string> log)
 		ClearNewPieces(agents, configId, before);
 		// Brings the list back to its state before the run: the id goes back if it was marked, and
 		// is dropped if the run added it.
-		if (marked) whereMap!.Add(configId);
-		else whereMap?.Remove(configId);
+		if (marked) demolishedIds!.Add(configId);
+		else demolishedIds?.Remove(configId);
 		_log($"furniture {configId} is not where the game puts it and could not be set down again, so its copy {fixture.Copy} is kept");
 		return false;
 	}

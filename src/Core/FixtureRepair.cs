@@ -22,14 +22,14 @@ public static class FixtureRepair
         IEnumerable<FixtureRow> rows, int chapterId, int playerSelectId, HomeCopies home)
     {
         var found = new List<LostFixture>();
-        var spotTaken = new HashSet<int>();
+        var claimed = new HashSet<int>();
         foreach (var row in rows)
         {
             // Add runs last, so only a row passing every other test claims its config id; later
             // rows with that id are skipped even if this one is then dropped for having no copy.
             if (IsTakenByOldPackUp(row) && CanSetDownAgain(row) && IsLoaded(row, chapterId, playerSelectId)
                 && !home.Standing.Contains(row.FurnitureId)
-                && spotTaken.Add(row.FurnitureId))
+                && claimed.Add(row.FurnitureId))
             {
                 var copy = CopyOf(home, row.FurnitureId);
                 // A copy is enough; without one, the entry with a null Copy is kept only for a
