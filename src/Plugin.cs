@@ -63,29 +63,29 @@ namespace PackageBank
             ConfigEntry<bool> limitBySize = Config.Bind("Bank", "LimitBySize", true,
                 new ConfigDescription(
                     "Limit how many packages of each size the bank holds, set by LargeSlots, MediumSlots, SmallSlots and DefenseSlots. Set to false for no limit. Story items never have a limit.\n限制仓库中每种尺寸的包裹数量，由 LargeSlots、MediumSlots、SmallSlots 和 DefenseSlots 设置。设为 false 则不限数量。剧情物品始终不限数量。",
-                    null, "ModManager.WorldRule"));
+                    null, WorldRule.Tag));
 
             // AcceptableValueRange keeps this and the other three counts between 0 and 100, so a
             // file value outside that range is not used as written.
             ConfigEntry<int> largeSlots = Config.Bind("Bank", "LargeSlots", 4,
                 new ConfigDescription(
                     "How many large packages the bank holds while LimitBySize is on. 4 by default, from 0 to 100.\nLimitBySize 开启时仓库可存放的大型包裹数量。默认 4，可设为 0 到 100。",
-                    new AcceptableValueRange<int>(0, MaxSlots), "ModManager.WorldRule"));
+                    new AcceptableValueRange<int>(0, MaxSlots), WorldRule.Tag));
 
             ConfigEntry<int> mediumSlots = Config.Bind("Bank", "MediumSlots", 6,
                 new ConfigDescription(
                     "How many medium packages the bank holds while LimitBySize is on. 6 by default, from 0 to 100.\nLimitBySize 开启时仓库可存放的中型包裹数量。默认 6，可设为 0 到 100。",
-                    new AcceptableValueRange<int>(0, MaxSlots), "ModManager.WorldRule"));
+                    new AcceptableValueRange<int>(0, MaxSlots), WorldRule.Tag));
 
             ConfigEntry<int> smallSlots = Config.Bind("Bank", "SmallSlots", 8,
                 new ConfigDescription(
                     "How many small packages the bank holds while LimitBySize is on. 8 by default, from 0 to 100.\nLimitBySize 开启时仓库可存放的小型包裹数量。默认 8，可设为 0 到 100。",
-                    new AcceptableValueRange<int>(0, MaxSlots), "ModManager.WorldRule"));
+                    new AcceptableValueRange<int>(0, MaxSlots), WorldRule.Tag));
 
             ConfigEntry<int> defenseSlots = Config.Bind("Bank", "DefenseSlots", 4,
                 new ConfigDescription(
                     "How many defense packages (sandbags, spike barriers and other defenses) the bank holds while LimitBySize is on. 4 by default, from 0 to 100.\nLimitBySize 开启时仓库可存放的防御设施包裹（沙包、尖刺障碍等）数量。默认 4，可设为 0 到 100。",
-                    new AcceptableValueRange<int>(0, MaxSlots), "ModManager.WorldRule"));
+                    new AcceptableValueRange<int>(0, MaxSlots), WorldRule.Tag));
 
             ConfigEntry<bool> packUp = Config.Bind("Furniture", "PackUp", true,
                 new ConfigDescription(

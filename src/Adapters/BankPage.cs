@@ -20,7 +20,7 @@ sealed class BankPage : IBankPage
     /// Words gives the page the per-language statement built by PageWords.
     /// </summary>
     public BankPage(Action<string> log) => _page = new WebPage(
-        typeof(BankPage).Assembly, ScriptResource, Global, "slmod|packagebank|noscript", log)
+        typeof(BankPage).Assembly, ScriptResource, Global, PageCommand.Prefix + "noscript", log)
     { Words = PageWords.Script };
 
     public void KeepInstalled(float now) => _page.KeepInstalled(now);

@@ -27,6 +27,6 @@ public static class BankShelf
   {
     // A hand deposit records a paid value of -1, source 0 and not purchased, so the view shows it
     // as looted.
-    return new BankEntry(BankCounters.NextSlot(entries.Select(entry => entry.Slot)), configId, dye, -1, 0, false);
+    return new BankEntry(BankCounters.NextSlot(entries.Select(entry => entry.Slot)), configId, dye, BankCounters.UnknownPaid, 0, false);
   }
 }

@@ -85,7 +85,7 @@ public static class FixtureSpots
     {
         // A null row fails the property pattern, and the && stops before PosPoint is read, so the
         // result is false; Plan also matches PosPoint non-null to capture it.
-        return row is { PosType: 1, MapType: 1, HasMove: true, HasRemove: true, IsLootSeed: false }
+        return row is { PosType: FixtureRepair.MapPointPosType, MapType: PackRules.HomeMapType, HasMove: true, HasRemove: true, IsLootSeed: false }
             and { SlotType: >= FirstSpotType and <= LastSpotType }
             && !string.IsNullOrEmpty(row.PosPoint);
     }

@@ -11,4 +11,4 @@ public sealed record PlacedPiece(
     string Block,
     bool IsStory,
     bool IsInLayout = false,
-    int Paid = -1);
+    int Paid = PackRun.PaidUnknown);
